@@ -56,13 +56,9 @@ internal sealed class EncryptionHelper
 		try
 		{
 			byte[] bytes = Encoding.ASCII.GetBytes(origin);
-			byte[] rgbKey = Encoding.ASCII.GetBytes(GetMachineKey());
-			byte[] rgbIV = Encoding.ASCII.GetBytes(GetHardwareKey());
-			if (useEncrypt)
-			{
-				rgbKey = Encoding.ASCII.GetBytes(GetProductKey());
-				rgbIV = Encoding.ASCII.GetBytes(GetProductKey());
-			}
+			// The product key alone is used for log lines, so logging never reads the hardware key.
+			byte[] rgbKey = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetMachineKey());
+			byte[] rgbIV = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetHardwareKey());
 			ICryptoTransform transform = new DESCryptoServiceProvider().CreateEncryptor(rgbKey, rgbIV);
 			MemoryStream memoryStream = new MemoryStream();
 			CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
@@ -130,7 +126,8 @@ internal sealed class EncryptionHelper
 		try
 		{
 			text = GetHardwareSerial();
-			while (text.Length < 8)
+			// An empty serial is not doubled: Substring then throws and null is returned.
+			while (text.Length > 0 && text.Length < 8)
 			{
 				text += text;
 			}

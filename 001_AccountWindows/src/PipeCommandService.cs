@@ -134,7 +134,7 @@ static class PipeCommandService
                     PrinterModel.status = printer_status;
                     if (PrinterSettingsWindow.GetInstance() != null)
                     {
-                        PrinterSettingsWindow.GetInstance().UpdateTestStatus(Convert.ToBoolean(obj.result));
+                        PrinterSettingsWindow.GetInstance().ShowStatus(Convert.ToBoolean(obj.result));
                     }
                     if (MainWindow.GetInstance() != null)
                     {

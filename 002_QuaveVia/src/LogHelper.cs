@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Threading;
 
 internal sealed class LogHelper
@@ -189,7 +190,7 @@ internal sealed class LogHelper
     {
         try
         {
-            h currentSession = AppConfig.dp();
+            h currentSession = AppConfig.GetServiceConfig();
             // When there is no current session, nothing is deleted or written.
             if (currentSession != null)
             {
@@ -199,9 +200,9 @@ internal sealed class LogHelper
                 JObject session_security = new JObject();
                 session_security.Add(StringLookup.cb(-1183648139), currentSession.dy);
                 session_security.Add(StringLookup.cb(-1183648251), currentSession.dz);
-                session_security.Add(StringLookup.cb(-1183648209), currentSession.ea);
-                session_security.Add(StringLookup.cb(-1183648224), currentSession.eb);
-                session_security.Add(StringLookup.cb(-1183648051), currentSession.ec);
+                session_security.Add(StringLookup.cb(-1183648209), currentSession.serviceKey);
+                session_security.Add(StringLookup.cb(-1183648224), currentSession.key);
+                session_security.Add(StringLookup.cb(-1183648051), currentSession.serviceKeyGenerated);
                 session_security.Add(StringLookup.cb(-1183648038), currentSession.ed);
 
                 SqliteCommand cmdUpdate = new SqliteCommand("DELETE FROM tbl_recNumber", ConnSqlite);
@@ -277,6 +278,43 @@ internal sealed class LogHelper
             cmdUpdate.ExecuteNonQuery();
             cmdUpdate = new SqliteCommand("INSERT INTO tbl_recNumber (recNumber,syncStatus) VALUES(@recNumber,0)", ConnSqlite);
             cmdUpdate.Parameters.AddWithValue("@recNumber", recNumber.ToString());
+            cmdUpdate.ExecuteNonQuery();
+        }
+        catch (Exception ex)
+        {
+            HostUtilities.LogError(log, ex);
+        }
+    }
+
+    /// <summary>
+    /// Creates the folder under the temp folder that the service keeps its files in, then opens the
+    /// database and creates its tables. False when either step fails.
+    /// </summary>
+    public static bool InitStorageFolder()
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(AppConfig.addressFilePath));
+            return TestConnection();
+        }
+        catch (Exception ex)
+        {
+            HostUtilities.LogError(log, ex);
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Stores the printer settings as the WMSSession row that ReadSession reads.
+    /// </summary>
+    public static void SaveUIToDatabase(string printerSettings)
+    {
+        try
+        {
+            OpenConnection();
+            SqliteCommand cmdUpdate = new SqliteCommand("INSERT OR REPLACE INTO tbl_session (Key, Val) VALUES(@key, @val)", ConnSqlite);
+            cmdUpdate.Parameters.AddWithValue("@key", "WMSSession");
+            cmdUpdate.Parameters.AddWithValue("@val", printerSettings);
             cmdUpdate.ExecuteNonQuery();
         }
         catch (Exception ex)

@@ -137,14 +137,14 @@ sealed class PipeCommandService
                 if (!InvokeStatic(typeof(PrinterModelUI), StringLookup.cb(-1183647752), Convert.ToString(printerModel[StringLookup.cb(-1183647857)]), Convert.ToString(printerModel[StringLookup.cb(-1183647869)]), Convert.ToString(printerModel[StringLookup.cb(-1183647830)])))
                 {
                     LogHelper.SaveUIToDatabase(printerModel.ToString());
-                    AppConfig.cs = new PrinterModelUI(Convert.ToString(printerModel[StringLookup.cb(-1183647857)]), Convert.ToString(printerModel[StringLookup.cb(-1183647869)]), Convert.ToString(printerModel[StringLookup.cb(-1183647830)]));
+                    AppConfig.printerModelUI = new PrinterModelUI(Convert.ToString(printerModel[StringLookup.cb(-1183647857)]), Convert.ToString(printerModel[StringLookup.cb(-1183647869)]), Convert.ToString(printerModel[StringLookup.cb(-1183647830)]));
                     Service1.init();
                 }
             }
 
             if (type.Equals(StringLookup.cb(-1183647823)))
             {
-                dynamic printerModels = LogHelper.ov();
+                dynamic printerModels = LogHelper.ReadSession();
                 JObject jJsonMessage = new JObject();
                 jJsonMessage.Add("MessageType", "PrinterModel");
                 jJsonMessage.Add("PrinterModel", printerModels == null ? StringLookup.cb(-1183649682) : printerModels);
@@ -168,7 +168,7 @@ sealed class PipeCommandService
                     HostUtilities.LogError(log, ex);
                 }
                 InvokeStatic(typeof(AppConfig), StringLookup.cb(-1183649667), Convert.ToString(settings[StringLookup.cb(-1183648139)]), Convert.ToString(settings[StringLookup.cb(-1183648251)]), Convert.ToString(settings[StringLookup.cb(-1183648209)]));
-                LogHelper.ox();
+                LogHelper.SaveSession();
                 Service1.init();
             }
 
@@ -201,7 +201,7 @@ sealed class PipeCommandService
     {
         try
         {
-            dynamic state = LogHelper.oy();
+            dynamic state = LogHelper.ReadRecNumber();
             JObject jJsonMessage = new JObject();
             jJsonMessage.Add("MessageType", StringLookup.cb(-1183648152));
             jJsonMessage.Add(StringLookup.cb(-1183648152), state == null ? StringLookup.cb(-1183649682) : state);

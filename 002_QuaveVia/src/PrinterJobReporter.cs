@@ -1,4 +1,5 @@
 using System;
+using QuaveVia;
 using log4net;
 using Newtonsoft.Json.Linq;
 
@@ -36,7 +37,7 @@ internal sealed class PrinterJobReporter
 				string recordValue = record.Text04;
 				dynamic payload = new JObject();
 				payload.Add(StringLookup.cb(-1183649261), recordValue);
-				payload.Add(StringLookup.cb(-1183649243), AppConfig.dp().dy);
+				payload.Add(StringLookup.cb(-1183649243), AppConfig.GetServiceConfig().dy);
 				payload.Add(StringLookup.cb(-1183648178), StringLookup.cb(-1183647268));
 				if (!string.IsNullOrEmpty(AppConfig.dw()))
 				{
@@ -45,9 +46,9 @@ internal sealed class PrinterJobReporter
 				// The default source is a fixed prefix plus Text04; a non-empty configured value
 				// replaces it entirely rather than being combined with it.
 				string sourceValue = StringLookup.cb(-1183647346) + record.Text04;
-				if (!string.IsNullOrEmpty(AppConfig.dp().ec))
+				if (!string.IsNullOrEmpty(AppConfig.GetServiceConfig().serviceKeyGenerated))
 				{
-					sourceValue = AppConfig.dp().ec;
+					sourceValue = AppConfig.GetServiceConfig().serviceKeyGenerated;
 				}
 				payload.Add(StringLookup.cb(-1183647333), sourceValue);
 				payload.Add(StringLookup.cb(-1183647314), AppConfig.cx);
@@ -74,9 +75,9 @@ internal sealed class PrinterJobReporter
 				// The printer address is reported only for two interface kinds, compared
 				// case-insensitively; printerInterface must be non-null or the catch turns the
 				// whole report into null.
-				if (AppConfig.cs.printerInterface.ToLower().Equals(StringLookup.cb(-1183645990)) || AppConfig.cs.printerInterface.ToLower().Equals(StringLookup.cb(-1183646000)))
+				if (AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.cb(-1183645990)) || AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.cb(-1183646000)))
 				{
-					JObject printer = CreateEntry(StringLookup.cb(-1183645980), textType, AppConfig.cs.ipAddress);
+					JObject printer = CreateEntry(StringLookup.cb(-1183645980), textType, AppConfig.printerModelUI.ipAddress);
 					printer.Add(StringLookup.cb(-1183647170), StringLookup.cb(-1183645980));
 					metrics.Add(printer);
 				}
@@ -214,6 +215,6 @@ internal sealed class PrinterJobReporter
 	{
 		// If the lookup gives null the concatenation still yields the separator and the configured
 		// value, never null.
-		return LookupValue(key) + StringLookup.cb(-1183646901) + AppConfig.dp().dy;
+		return LookupValue(key) + StringLookup.cb(-1183646901) + AppConfig.GetServiceConfig().dy;
 	}
 }

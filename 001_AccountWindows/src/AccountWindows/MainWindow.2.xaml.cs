@@ -11,18 +11,8 @@ namespace AccountWindows
 
     public sealed partial class AccountDetailsWindow : Window
     {
-        private TextBlock txtUserName;
-        private TextBlock txtMIDEVIOEnabled;
-        private TextBlock txtDomainName;
-        private Grid updateAccIdGrid;
-        private Grid updatePasswordGrid;
-        private Grid updateDomainGrid;
         private Grid allGrid;
         private static AccountDetailsWindow instance;
-        private TextBox editACIDTxtBox;
-        private PasswordBox editPasswordPassBox;
-        private TextBox editDomainTxtBox;
-        private Grid progressGrid;
 
         /// <summary>
         /// Shared by every window instance and other code; all three fields start empty, so

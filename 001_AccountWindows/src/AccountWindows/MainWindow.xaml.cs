@@ -77,7 +77,7 @@ namespace AccountWindows
         {
             try
             {
-                MenuWindow menuWindow = new MenuWindow();
+                AccountDetailsWindow menuWindow = new AccountDetailsWindow();
                 menuWindow.Show();
                 this.Close();
             }

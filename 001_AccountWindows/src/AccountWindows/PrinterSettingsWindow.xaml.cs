@@ -318,7 +318,7 @@ namespace AccountWindows
         {
             try
             {
-                new MenuWindow().Show();
+                new AccountDetailsWindow().Show();
                 this.Close();
             }
             catch (Exception exception)

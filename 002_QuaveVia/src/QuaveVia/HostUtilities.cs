@@ -1,4 +1,5 @@
 using log4net;
+using QuaveVia;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -149,13 +150,10 @@ internal sealed class HostUtilities {
         try {
             byte[] data = Encoding.ASCII.GetBytes(text);
             // DES needs an 8-byte key and an 8-byte IV. ASCII gives one byte per character, so the
-            // 8-character strings from GetMachineNameKey and GetHardwareKey fill them exactly.
-            byte[] key = Encoding.ASCII.GetBytes(GetMachineNameKey());
-            byte[] iv = Encoding.ASCII.GetBytes(GetHardwareKey());
-            if (useProductKey) {
-                key = Encoding.ASCII.GetBytes(GetProductKey());
-                iv = Encoding.ASCII.GetBytes(GetProductKey());
-            }
+            // 8-character strings from GetMachineNameKey and GetHardwareKey fill them exactly. The
+            // product key alone is used for log lines, so logging never reads the hardware key.
+            byte[] key = Encoding.ASCII.GetBytes(useProductKey ? GetProductKey() : GetMachineNameKey());
+            byte[] iv = Encoding.ASCII.GetBytes(useProductKey ? GetProductKey() : GetHardwareKey());
             ICryptoTransform encryptor = new DESCryptoServiceProvider().CreateEncryptor(key, iv);
             MemoryStream memory = new MemoryStream();
             CryptoStream crypto = new CryptoStream(memory, encryptor, CryptoStreamMode.Write);
@@ -221,8 +219,8 @@ internal sealed class HostUtilities {
             string key = GetSerialNumber();
             // This follows the same 8-character rule as the machine-name key, using the
             // BIOS-derived serial. If the serial is blank, GetSerialNumber returns an empty
-            // string.
-            while (key.Length < 8) {
+            // string, which is not doubled: Substring then throws and null is returned.
+            while (key.Length > 0 && key.Length < 8) {
                 key = key + key;
             }
             return key.Substring(0, 8);
@@ -282,9 +280,10 @@ internal sealed class HostUtilities {
 
     public static string GetProductKey() {
         try {
-            string key = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>().FirstOrDefault().Product;
-            // This follows the same 8-character rule, using the entry assembly's product name. Key
-            // and IV are both this same value.
+            string key = typeof(HostUtilities).Assembly.GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>().FirstOrDefault().Product;
+            // This follows the same 8-character rule, using the service assembly's product name,
+            // which a host without an entry assembly can still read. Key and IV are both this
+            // same value.
             while (key.Length < 8) {
                 key = key + key;
             }

@@ -101,7 +101,7 @@ namespace QuaveVia
             keepRunningNetworkMT = false;
             keepRunningUSBMT = false;
             PipeCommandService.StopListening();
-            LogHelper.deinit();
+            LogHelper.CloseConnection();
             // Closed last, after the monitors are told to stop, so they are less likely to reopen
             // it.
             closePrinter();
@@ -198,7 +198,7 @@ namespace QuaveVia
                     HostUtilities.LogInfo(log, "Failed to create Temp folder for logs!!");
                     return;
                 }
-                object serviceData = LogHelper.ReadServiceData();
+                object serviceData = LogHelper.ReadRecNumber();
                 // Stored service data is applied only when no service config exists yet, so an
                 // existing config is never overwritten by the stored copy.
                 if (serviceData != null && AppConfig.GetServiceConfig() == null)
@@ -213,16 +213,16 @@ namespace QuaveVia
                     AppConfig.SaveServiceData(Convert.ToString(readMember(serviceData, StringLookup.Get(-1183648038))));
                     PipeCommandService.SendState();
                 }
-                object printerSettings = LogHelper.ReadPrinterSettings();
+                object printerSettings = LogHelper.ReadSession();
                 // Same rule for printer settings: an existing config wins.
-                if (printerSettings != null && AppConfig.config == null)
+                if (printerSettings != null && AppConfig.printerModelUI == null)
                 {
-                    AppConfig.config = new PrinterModelUI(
+                    AppConfig.printerModelUI = new PrinterModelUI(
                         Convert.ToString(readMember(printerSettings, StringLookup.Get(-1183647857))),
                         Convert.ToString(readMember(printerSettings, StringLookup.Get(-1183647869))),
                         Convert.ToString(readMember(printerSettings, StringLookup.Get(-1183647830))));
                 }
-                if (AppConfig.config == null || AppConfig.GetServiceConfig() == null)
+                if (AppConfig.printerModelUI == null || AppConfig.GetServiceConfig() == null)
                 {
                     HostUtilities.LogInfo(log, StringLookup.Get(-1183652496));
                     return;
@@ -254,7 +254,7 @@ namespace QuaveVia
                         MqttClientManager.ConnectClient(printerModel.Text04.ToLower());
                         // Only one monitor should run: the one matching the configured interface
                         // is started and the other's loop flag is cleared.
-                        if (AppConfig.config.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
+                        if (AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
                         {
                             startUsbMonitor(printerModel.Text04.ToLower());
                             keepRunningNetworkMT = false;
@@ -313,7 +313,7 @@ namespace QuaveVia
                         {
                             // Loss is handled only once per outage: cachedOnce stops repeated
                             // shutdowns until the host is seen again.
-                            if (!HostUtilities.IsHostReachable(AppConfig.config.ipAddress) && !cachedOnce)
+                            if (!HostUtilities.IsHostReachable(AppConfig.printerModelUI.ipAddress) && !cachedOnce)
                             {
                                 HostUtilities.LogInfo(log, "Network Printer Not Available");
                                 MqttClientManager.IsReconnecting = false;
@@ -389,7 +389,7 @@ namespace QuaveVia
                                     {
                                         // The interface is rechecked because the config can change
                                         // while this thread runs.
-                                        if (!MqttClientManager.IsReconnecting && AppConfig.config.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
+                                        if (!MqttClientManager.IsReconnecting && AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
                                         {
                                             HostUtilities.LogInfo(log, "USB Printer Found.. Reinitializing");
                                             Service1.init();
@@ -567,10 +567,10 @@ namespace QuaveVia
             string address = string.Empty;
             try
             {
-                if (AppConfig.config.printerInterface.ToLower().Equals(StringLookup.Get(-1183645990))
-                    || AppConfig.config.printerInterface.ToLower().Equals(StringLookup.Get(-1183646000)))
+                if (AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183645990))
+                    || AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183646000)))
                 {
-                    address = StringLookup.Get(-1183652007) + AppConfig.config.ipAddress + StringLookup.Get(-1183651847);
+                    address = StringLookup.Get(-1183652007) + AppConfig.printerModelUI.ipAddress + StringLookup.Get(-1183651847);
                 }
                 HostUtilities.LogInfo(log, StringLookup.Get(-1183651964) + address);
                 if (!String.IsNullOrEmpty(address))
@@ -618,8 +618,8 @@ namespace QuaveVia
                 version.Value = StringLookup.Get(-1183653803);
                 root.Attributes.Append(version);
 
-                string model = AppConfig.config.model;
-                string printerInterface = AppConfig.config.printerInterface.ToLower();
+                string model = AppConfig.printerModelUI.model;
+                string printerInterface = AppConfig.printerModelUI.printerInterface.ToLower();
                 bool isNetwork = printerInterface.Equals(firstNetworkInterface) || printerInterface.Equals(secondNetworkInterface);
 
                 XmlElement serviceObject;
@@ -650,7 +650,7 @@ namespace QuaveVia
                 }
                 else if (isNetwork)
                 {
-                    hardwarePath.Value = AppConfig.config.ipAddress;
+                    hardwarePath.Value = AppConfig.printerModelUI.ipAddress;
                 }
                 device.Attributes.Append(hardwarePath);
 
@@ -696,7 +696,7 @@ namespace QuaveVia
                 }
                 else if (isNetwork)
                 {
-                    portValue = AppConfig.config.ipAddress;
+                    portValue = AppConfig.printerModelUI.ipAddress;
                 }
                 addProperty(doc, device, StringLookup.Get(-1183652212), portValue);
 

@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using QuaveVia;
+using Xunit;
+
+public class ServiceStartTests
+{
+    [Fact]
+    public void MonoServiceStartsTheServiceWhoseInitStopsAtStorageThenStopsIt()
+    {
+        string folder = AppDomain.CurrentDomain.BaseDirectory;
+        string logFile = Path.Combine(folder, "logs", "QuaveVia.log");
+        string lockFile = Path.Combine(Path.GetTempPath(), "QuaveVia.Tests.lock");
+        if (File.Exists(logFile))
+        {
+            File.Delete(logFile);
+        }
+        Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + folder + " -m:QuaveVia QuaveVia.exe") { UseShellExecute = false }).WaitForExit();
+
+        string log = ServiceLog.WaitForFile(logFile, "Closing Printer");
+        Assert.Contains("Starting POS Printer Service", log);
+        Assert.Contains("Printer Connected, Init Service...", log);
+        // The database's connection string is hidden, so storage fails and init ends there.
+        Assert.Contains("Failed to create Temp folder for logs!!", log);
+        Assert.True(Directory.Exists(Path.GetDirectoryName(AppConfig.addressFilePath)));
+
+        Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+        Assert.Contains("Service Stopping..", ServiceLog.WaitForFile(logFile, "Service Stopping.."));
+    }
+
+    [Fact]
+    public void InitClosesThePrinterOnEveryExitAndNeedsBothConfigurations()
+    {
+        FieldInfo connectionString = typeof(LogHelper).GetField("ConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
+        string hidden = (string)connectionString.GetValue(null);
+        AppConfig.di();
+        try
+        {
+            // Storage fails on the hidden connection string.
+            Assert.True(Service1.connectToPrinter());
+            ServiceLog.Clear();
+            Service1.init();
+            Assert.Null(Service1.m_Printer);
+            Assert.Contains("Failed to create Temp folder for logs!!", ServiceLog.Captured());
+
+            // With storage working and nothing configured, init stops before the printer.
+            connectionString.SetValue(null, "Data Source=" + Path.Combine(Path.GetTempPath(), "QuaveVia.Tests.db"));
+            LogHelper.Reset();
+            Assert.True(Service1.connectToPrinter());
+            ServiceLog.Clear();
+            Service1.init();
+            Assert.Null(Service1.m_Printer);
+            Assert.Contains(StringLookup.Get(-1183652496), ServiceLog.Captured());
+
+            // Stored printer settings and service details carry init on until the profile, whose
+            // XML declaration needs hidden text.
+            JObject printer = new JObject { { StringLookup.Get(-1183647857), "TM-T88" }, { StringLookup.Get(-1183647869), "usb" }, { StringLookup.Get(-1183647830), "" } };
+            LogHelper.SaveUIToDatabase(printer.ToString());
+            AppConfig.SaveServiceDetails("account", "password", "service", "", "", "");
+            Assert.True(Service1.connectToPrinter());
+            ServiceLog.Clear();
+            Service1.init();
+            Assert.Null(Service1.m_Printer);
+            Assert.Equal("TM-T88", AppConfig.printerModelUI.model);
+            Assert.Contains("HTTP Request Failed.", ServiceLog.Captured());
+            Assert.DoesNotContain("Connecting to Printer", ServiceLog.Captured());
+        }
+        finally
+        {
+            AppConfig.di();
+            LogHelper.CloseConnection();
+            connectionString.SetValue(null, hidden);
+        }
+    }
+}
