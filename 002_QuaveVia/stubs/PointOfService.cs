@@ -6,7 +6,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -221,7 +220,7 @@ namespace Microsoft.PointOfService
 
         private void Print(string data)
         {
-            File.AppendAllText(device.OutputFile, data, Encoding.UTF8);
+            File.AppendAllText(device.OutputFile, data);
             device.CharactersPrinted += data.Length;
             device.LinesPrinted += data.Count(c => c == '\n');
         }
