@@ -14,20 +14,26 @@ public class ServiceStartTests
         string folder = AppDomain.CurrentDomain.BaseDirectory;
         string logFile = Path.Combine(folder, "logs", "QuaveVia.log");
         string lockFile = Path.Combine(Path.GetTempPath(), "QuaveVia.Tests.lock");
+        // mono-service quietly refuses to start while a lock file is left from a run that was not stopped.
         if (File.Exists(logFile))
         {
             File.Delete(logFile);
         }
+        File.Delete(lockFile);
         Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + folder + " -m:QuaveVia QuaveVia.exe") { UseShellExecute = false }).WaitForExit();
-
-        string log = ServiceLog.WaitForFile(logFile, "Closing Printer");
-        Assert.Contains("Starting POS Printer Service", log);
-        Assert.Contains("Printer Connected, Init Service...", log);
-        // The database's connection string is hidden, so storage fails and init ends there.
-        Assert.Contains("Failed to create Temp folder for logs!!", log);
-        Assert.True(Directory.Exists(Path.GetDirectoryName(AppConfig.addressFilePath)));
-
-        Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+        try
+        {
+            string log = ServiceLog.WaitForFile(logFile, "Closing Printer");
+            Assert.Contains("Starting POS Printer Service", log);
+            Assert.Contains("Printer Connected, Init Service...", log);
+            // The database's connection string is hidden, so storage fails and init ends there.
+            Assert.Contains("Failed to create Temp folder for logs!!", log);
+            Assert.True(Directory.Exists(Path.GetDirectoryName(AppConfig.addressFilePath)));
+        }
+        finally
+        {
+            Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+        }
         Assert.Contains("Service Stopping..", ServiceLog.WaitForFile(logFile, "Service Stopping.."));
     }
 
