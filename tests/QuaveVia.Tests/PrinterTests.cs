@@ -72,12 +72,18 @@ public class PrinterTests
 
         AppConfig.SaveServiceDetails("account", "password", "service", "", "", "");
         AppConfig.printerModelUI = new PrinterModelUI("TM-T88", "usb", "");
-        string withoutCounters = PrinterJobReporter.BuildRequestBody(record);
-        record.Counter01 = 12;
-        string withOneCounter = PrinterJobReporter.BuildRequestBody(record);
-        Assert.Equal(JObject.Parse(withoutCounters).SelectTokens("..*").Count(), JObject.Parse(withOneCounter).SelectTokens("..*").Count() - 5);
-        Assert.Null(PrinterJobReporter.BuildRequestBody(null));
-        AppConfig.di();
+        try
+        {
+            string withoutCounters = PrinterJobReporter.BuildRequestBody(record);
+            record.Counter01 = 12;
+            string withOneCounter = PrinterJobReporter.BuildRequestBody(record);
+            Assert.Equal(JObject.Parse(withoutCounters).SelectTokens("..*").Count(), JObject.Parse(withOneCounter).SelectTokens("..*").Count() - 5);
+            Assert.Null(PrinterJobReporter.BuildRequestBody(null));
+        }
+        finally
+        {
+            AppConfig.di();
+        }
     }
 
     [Fact]
