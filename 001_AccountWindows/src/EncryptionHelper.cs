@@ -25,7 +25,7 @@ internal sealed class EncryptionHelper
 			try
 			{
 				TimeSpan timeout = TimeSpan.FromMilliseconds(10000.0);
-				ServiceController serviceController = new ServiceController(ResourceStrings.br(2083735922));
+				using ServiceController serviceController = new ServiceController(ResourceStrings.br(2083735922));
 				serviceController.Stop();
 				serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 			}
@@ -55,7 +55,7 @@ internal sealed class EncryptionHelper
 	{
 		try
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(origin);
+			byte[] bytes = Encoding.UTF8.GetBytes(origin);
 			// The product key alone is used for log lines, so logging never reads the hardware key.
 			byte[] rgbKey = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetMachineKey());
 			byte[] rgbIV = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetHardwareKey());
@@ -91,7 +91,7 @@ internal sealed class EncryptionHelper
 			byte[] array2 = new byte[memoryStream.Length];
 			memoryStream.Position = 0L;
 			memoryStream.Read(array2, 0, array2.Length);
-			return Encoding.ASCII.GetString(array2);
+			return Encoding.UTF8.GetString(array2);
 		}
 		catch (Exception exc)
 		{
@@ -201,7 +201,7 @@ internal sealed class EncryptionHelper
 	{
 		try
 		{
-			IEnumerable<AssemblyProductAttribute> customAttributes = from x in Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>()
+			IEnumerable<AssemblyProductAttribute> customAttributes = from x in typeof(EncryptionHelper).Assembly.GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>()
 				select x;
 			string text = null;
 			using (IEnumerator<AssemblyProductAttribute> enumerator = customAttributes.GetEnumerator())
@@ -248,7 +248,7 @@ internal sealed class EncryptionHelper
 			{
 				fileName = System32Path;
 			}
-			Process process = new Process
+			using Process process = new Process
 			{
 				StartInfo = new ProcessStartInfo(fileName, arg)
 				{

@@ -77,6 +77,8 @@ static class PipeCommandService
                     catch (Exception e)
                     {
                         EncryptionHelper.LogError(log, e);
+                        // A broken read ends the message unprocessed; the outer catch closes the pipe.
+                        throw;
                     }
                 } while (!namedPipeServerStream.IsMessageComplete);
 
@@ -87,6 +89,8 @@ static class PipeCommandService
             catch (Exception e)
             {
                 EncryptionHelper.LogError(log, e);
+                // Frees the single allowed instance, so the next pass can create the pipe again.
+                namedPipeServerStream?.Close();
             }
         }
     }
@@ -103,7 +107,7 @@ static class PipeCommandService
                 {
                     using (StreamWriter sw = new StreamWriter(pipeClient))
                     {
-                        pipeClient.Connect();
+                        pipeClient.Connect(5000);
                         byte[] buffer = System.Text.Encoding.UTF8.GetBytes(message);
                         pipeClient.Write(buffer, 0, buffer.Length);
                     }

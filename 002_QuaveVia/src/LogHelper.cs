@@ -107,7 +107,7 @@ internal sealed class LogHelper
         catch (Exception ex)
         {
             HostUtilities.LogError(log, ex);
-            return true;
+            return false;
         }
 
         return true;
@@ -156,7 +156,7 @@ internal sealed class LogHelper
         try
         {
             OpenConnection();
-            SqliteCommand command = new SqliteCommand("SELECT * FROM tbl_session WHERE Key = 'WMSSession'", ConnSqlite);
+            using SqliteCommand command = new SqliteCommand("SELECT * FROM tbl_session WHERE Key = 'WMSSession'", ConnSqlite);
             sqlDataReader = command.ExecuteReader();
             while (sqlDataReader.Read())
             {
@@ -225,7 +225,7 @@ internal sealed class LogHelper
         try
         {
             OpenConnection();
-            SqliteCommand command = new SqliteCommand("SELECT * FROM tbl_recNumber", ConnSqlite);
+            using SqliteCommand command = new SqliteCommand("SELECT * FROM tbl_recNumber", ConnSqlite);
             sqlDataReader = command.ExecuteReader();
             while (sqlDataReader.Read())
             {

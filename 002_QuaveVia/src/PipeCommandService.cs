@@ -78,6 +78,7 @@ sealed class PipeCommandService
             if (pipeServer.IsConnected)
                 pipeServer.Disconnect();
             pipeServer.Close();
+            pipeServer = null;
         }
         catch (Exception ex)
         {
@@ -97,7 +98,7 @@ sealed class PipeCommandService
                 {
                     using (StreamWriter streamWriter = new StreamWriter(pipeClientStream))
                     {
-                        pipeClientStream.Connect();
+                        pipeClientStream.Connect(5000);
                         byte[] bytes = Encoding.UTF8.GetBytes(message);
                         pipeClientStream.Write(bytes, 0, bytes.Length);
                     }

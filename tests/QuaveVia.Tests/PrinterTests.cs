@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Microsoft.PointOfService;
 using Newtonsoft.Json.Linq;
 using QuaveVia;
@@ -39,6 +40,33 @@ public class PrinterTests
         Service1.closePrinter();
         Assert.Contains("<Name>HealthCheckCount</Name>", statistics);
         Assert.DoesNotContain("<Name>HealthCheckCount</Name><Value>0</Value>", statistics);
+    }
+
+    [Fact]
+    public void APrintIsNotCutShortWhenAnotherThreadClosesThePrinter()
+    {
+        bool closing = true;
+        Thread monitor = new Thread(() =>
+        {
+            while (Volatile.Read(ref closing))
+            {
+                Service1.closePrinter();
+                Thread.Sleep(1);
+            }
+        });
+        monitor.Start();
+        try
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                Assert.True(Service1.PrintText("Order " + i));
+            }
+        }
+        finally
+        {
+            Volatile.Write(ref closing, false);
+            monitor.Join();
+        }
     }
 
     [Fact]

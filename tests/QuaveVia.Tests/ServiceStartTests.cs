@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
+using System.Threading;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using QuaveVia;
@@ -52,6 +54,13 @@ public class ServiceStartTests
             Assert.Null(Service1.m_Printer);
             Assert.Contains("Failed to create Temp folder for logs!!", ServiceLog.Captured());
 
+            // A file that is not a database opens, but its tables cannot be made.
+            string notADatabase = Path.Combine(Path.GetTempPath(), "QuaveVia.Tests.txt");
+            File.WriteAllText(notADatabase, "Order 7: 1 x tea, printed at the counter and kept as a note.");
+            connectionString.SetValue(null, "Data Source=" + notADatabase);
+            Assert.False(LogHelper.TestConnection());
+            LogHelper.CloseConnection();
+
             // With storage working and nothing configured, init stops before the printer.
             connectionString.SetValue(null, "Data Source=" + Path.Combine(Path.GetTempPath(), "QuaveVia.Tests.db"));
             LogHelper.Reset();
@@ -79,6 +88,43 @@ public class ServiceStartTests
             AppConfig.di();
             LogHelper.CloseConnection();
             connectionString.SetValue(null, hidden);
+        }
+    }
+
+    [Fact]
+    public void TheNetworkMonitorShutsDownOnceAndWaitsWhileThePrinterIsUnreachable()
+    {
+        // A printer name that never resolves.
+        AppConfig.printerModelUI = new PrinterModelUI("TM-T88", "ethernet", "printer.invalid");
+        ServiceLog.Clear();
+        try
+        {
+            Stopwatch firstPass = Stopwatch.StartNew();
+            typeof(Service1).GetMethod("startNetworkMonitor", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "sn-0042" });
+            while (!ServiceLog.Captured().Contains("Network Printer Not Available") && firstPass.ElapsedMilliseconds < 30000)
+            {
+                Thread.Sleep(100);
+            }
+            // The second pass comes five seconds after the first.
+            Thread.Sleep(6000 + 2 * (int)firstPass.ElapsedMilliseconds);
+            Assert.Contains("Network Printer Not Available", ServiceLog.Captured());
+            Assert.DoesNotContain("Reinitializing", ServiceLog.Captured());
+        }
+        finally
+        {
+            Service1.keepRunningNetworkMT = false;
+            AppConfig.di();
+        }
+    }
+
+    [Fact]
+    public void AMessageForAnAppThatIsNotListeningIsDroppedAfterTheConnectTimeout()
+    {
+        PipeCommandService.SendValue("Invalid Service Key");
+        Thread.Sleep(6000);
+        using (NamedPipeServerStream app = new NamedPipeServerStream("pipe321", PipeDirection.In, 1))
+        {
+            Assert.False(app.WaitForConnectionAsync().Wait(2000));
         }
     }
 }

@@ -39,8 +39,8 @@ namespace AccountWindows
             instance = this;
             try
             {
-                this.txtUserName = (TextBlock)this.FindName("txtMIDEVIOEnabled");
-                this.txtMIDEVIOEnabled = (TextBlock)this.FindName("txtUserName");
+                this.txtUserName = (TextBlock)this.FindName("txtUserName");
+                this.txtMIDEVIOEnabled = (TextBlock)this.FindName("txtMIDEVIOEnabled");
                 this.txtDomainName = (TextBlock)this.FindName("txtDomainName");
                 this.updateAccIdGrid = (Grid)this.FindName("updateAccIdGrid");
                 this.updatePasswordGrid = (Grid)this.FindName("updatePasswordGrid");

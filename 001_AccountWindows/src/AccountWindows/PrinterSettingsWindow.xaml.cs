@@ -382,15 +382,17 @@ namespace AccountWindows
         {
             try
             {
-                ServiceController serviceController = new ServiceController(ResourceStrings.br(2083735922));
+                using ServiceController serviceController = new ServiceController(ResourceStrings.br(2083735922));
                 // Both tick counts are read back to back, so their difference is about zero and
                 // the start timeout stays near the full 10 seconds.
                 int tickCount = Environment.TickCount;
                 int tickCount2 = Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(10000.0);
-                // Stop throws if the service is already stopped; the catch below then logs it and
-                // skips the start.
-                serviceController.Stop();
+                // A service that is already stopped is only started.
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
+                {
+                    serviceController.Stop();
+                }
                 // WaitForStatus throws System.ServiceProcess.TimeoutException after 10 seconds;
                 // the start is then skipped and the error is logged.
                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);

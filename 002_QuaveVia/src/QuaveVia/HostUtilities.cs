@@ -148,7 +148,7 @@ internal sealed class HostUtilities {
 
     public static string EncryptText(string text, bool useProductKey) {
         try {
-            byte[] data = Encoding.ASCII.GetBytes(text);
+            byte[] data = Encoding.UTF8.GetBytes(text);
             // DES needs an 8-byte key and an 8-byte IV. ASCII gives one byte per character, so the
             // 8-character strings from GetMachineNameKey and GetHardwareKey fill them exactly. The
             // product key alone is used for log lines, so logging never reads the hardware key.
@@ -190,7 +190,7 @@ internal sealed class HostUtilities {
             byte[] result = new byte[memory.Length];
             memory.Position = 0L;
             memory.Read(result, 0, result.Length);
-            return Encoding.ASCII.GetString(result);
+            return Encoding.UTF8.GetString(result);
         }
         catch (Exception e) {
             LogError(log, e);
@@ -315,7 +315,7 @@ internal sealed class HostUtilities {
             else {
                 fileName = Global.exePath32;
             }
-            Process process = new Process {
+            using Process process = new Process {
                 StartInfo = new ProcessStartInfo(fileName, arguments) {
                     WorkingDirectory = workingDirectory,
                     RedirectStandardOutput = true,
@@ -392,11 +392,8 @@ internal sealed class HostUtilities {
         string address = string.Empty;
         try {
             IPAddress[] addresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
-            // Only the first address is inspected. If it is not IPv6, the result is empty even
-            // when IPv6 addresses appear later in the list.
-            if (addresses[0].AddressFamily == AddressFamily.InterNetworkV6) {
-                address = addresses[0].ToString();
-            }
+            // Takes the first IPv6 entry from DNS, or an empty string if there is none.
+            address = addresses.Where(ip => ip.AddressFamily == AddressFamily.InterNetworkV6).FirstOrDefault()?.ToString() ?? string.Empty;
         }
         catch (Exception e) {
             LogError(log, e);

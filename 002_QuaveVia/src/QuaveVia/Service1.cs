@@ -35,6 +35,8 @@ namespace QuaveVia
         public static PosPrinter m_Printer = null;
         private static Thread networkMonitorThread;
         private static Thread usbMonitorThread;
+        private static Thread backgroundThread;
+        private static readonly object printerLock = new object();
         public static bool keepRunningUSBMT = true;
         public static bool keepRunningNetworkMT = true;
         public static bool detailsChanged = false;
@@ -112,27 +114,30 @@ namespace QuaveVia
         /// </summary>
         public static void closePrinter()
         {
-            HostUtilities.LogInfo(log, "Closing Printer");
-            if (m_Printer != null)
+            lock (printerLock)
             {
-                try
+                HostUtilities.LogInfo(log, "Closing Printer");
+                if (m_Printer != null)
                 {
-                    if (m_Printer.State != ControlState.Closed)
+                    try
                     {
-                        if (m_Printer.Claimed)
+                        if (m_Printer.State != ControlState.Closed)
                         {
-                            m_Printer.Release();
+                            if (m_Printer.Claimed)
+                            {
+                                m_Printer.Release();
+                            }
                         }
+                        m_Printer.Close();
                     }
-                    m_Printer.Close();
-                }
-                catch (Exception e)
-                {
-                    HostUtilities.LogError(log, e);
-                }
-                finally
-                {
-                    m_Printer = null;
+                    catch (Exception e)
+                    {
+                        HostUtilities.LogError(log, e);
+                    }
+                    finally
+                    {
+                        m_Printer = null;
+                    }
                 }
             }
         }
@@ -142,36 +147,39 @@ namespace QuaveVia
         /// </summary>
         public static bool connectToPrinter()
         {
-            // The logical device name equals the device type string, matching the LogicalName
-            // written into the profile by writePrinterConfig.
-            string PrinterName = DeviceType.PosPrinter;
-            try
+            lock (printerLock)
             {
-                if (m_Printer != null)
+                // The logical device name equals the device type string, matching the LogicalName
+                // written into the profile by writePrinterConfig.
+                string PrinterName = DeviceType.PosPrinter;
+                try
                 {
-                    closePrinter();
+                    if (m_Printer != null)
+                    {
+                        closePrinter();
+                    }
+                    HostUtilities.LogInfo(log, "Connecting to Printer: ");
+                    DeviceInfo deviceInfo = null;
+                    PosExplorer posExplorer = new PosExplorer();
+                    posExplorer.Refresh();
+                    deviceInfo = posExplorer.GetDevice(DeviceType.PosPrinter, PrinterName);
+                    m_Printer = (PosPrinter)posExplorer.CreateInstance(deviceInfo);
+                    m_Printer.Open();
+                    // Waits up to 5000 ms for exclusive access; the device must be claimed before it
+                    // can be enabled.
+                    m_Printer.Claim(5000);
+                    m_Printer.DeviceEnabled = true;
+                    m_Printer.RecLetterQuality = true;
+                    // Metric map mode makes positions and sizes in later print calls use metric units.
+                    m_Printer.MapMode = MapMode.Metric;
+                    return true;
                 }
-                HostUtilities.LogInfo(log, "Connecting to Printer: ");
-                DeviceInfo deviceInfo = null;
-                PosExplorer posExplorer = new PosExplorer();
-                posExplorer.Refresh();
-                deviceInfo = posExplorer.GetDevice(DeviceType.PosPrinter, PrinterName);
-                m_Printer = (PosPrinter)posExplorer.CreateInstance(deviceInfo);
-                m_Printer.Open();
-                // Waits up to 5000 ms for exclusive access; the device must be claimed before it
-                // can be enabled.
-                m_Printer.Claim(5000);
-                m_Printer.DeviceEnabled = true;
-                m_Printer.RecLetterQuality = true;
-                // Metric map mode makes positions and sizes in later print calls use metric units.
-                m_Printer.MapMode = MapMode.Metric;
-                return true;
+                catch (Exception e)
+                {
+                    HostUtilities.LogError(log, e);
+                }
+                return false;
             }
-            catch (Exception e)
-            {
-                HostUtilities.LogError(log, e);
-            }
-            return false;
         }
         /// <summary>
         /// Runs the full start-up chain once: storage, stored credentials, printer settings,
@@ -236,8 +244,13 @@ namespace QuaveVia
                 }
                 if (httpSuccess)
                 {
-                    Thread t = new Thread(keepRunningInBackground);
-                    t.Start();
+                    // One background thread is enough, however often init runs, and it does not
+                    // keep the process alive after the service stops.
+                    if (backgroundThread == null)
+                    {
+                        backgroundThread = new Thread(keepRunningInBackground) { IsBackground = true };
+                        backgroundThread.Start();
+                    }
                     if (connectToPrinter())
                     {
                         var status = m_Printer.RetrieveStatistics(StatisticCategories.All);
@@ -313,7 +326,8 @@ namespace QuaveVia
                         {
                             // Loss is handled only once per outage: cachedOnce stops repeated
                             // shutdowns until the host is seen again.
-                            if (!HostUtilities.IsHostReachable(AppConfig.printerModelUI.ipAddress) && !cachedOnce)
+                            bool reachable = HostUtilities.IsHostReachable(AppConfig.printerModelUI.ipAddress);
+                            if (!reachable && !cachedOnce)
                             {
                                 HostUtilities.LogInfo(log, "Network Printer Not Available");
                                 MqttClientManager.IsReconnecting = false;
@@ -325,8 +339,8 @@ namespace QuaveVia
                             {
                                 // While a reconnect is in progress, init is not re-entered. Each
                                 // pass with the host reachable and no reconnect in progress calls
-                                // init again.
-                                if (!MqttClientManager.IsReconnecting)
+                                // init again; passes during an outage do nothing.
+                                if (reachable && !MqttClientManager.IsReconnecting)
                                 {
                                     HostUtilities.LogInfo(log, "Network Printer Found.. Reinitializing");
                                     Service1.init();
@@ -377,7 +391,8 @@ namespace QuaveVia
                                 {
                                     // Mirrors the network monitor, but presence is judged by
                                     // whether the process named in the profile is running.
-                                    if (!HostUtilities.IsProcessRunning(PrinterName) && !cachedOnce)
+                                    bool processRunning = HostUtilities.IsProcessRunning(PrinterName);
+                                    if (!processRunning && !cachedOnce)
                                     {
                                         HostUtilities.LogInfo(log, "USB Printer Not Available");
                                         MqttClientManager.IsReconnecting = false;
@@ -389,7 +404,7 @@ namespace QuaveVia
                                     {
                                         // The interface is rechecked because the config can change
                                         // while this thread runs.
-                                        if (!MqttClientManager.IsReconnecting && AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
+                                        if (processRunning && !MqttClientManager.IsReconnecting && AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
                                         {
                                             HostUtilities.LogInfo(log, "USB Printer Found.. Reinitializing");
                                             Service1.init();
@@ -759,24 +774,27 @@ namespace QuaveVia
         /// </summary>
         public static bool PrintText(string text)
         {
-            try
+            lock (printerLock)
             {
-                if (connectToPrinter())
+                try
                 {
-                    m_Printer.PrintNormal(PrinterStation.Receipt, text + StringLookup.Get(-1183653116));
-                    m_Printer.PrintNormal(PrinterStation.Receipt, "");
-                    return true;
+                    if (connectToPrinter())
+                    {
+                        m_Printer.PrintNormal(PrinterStation.Receipt, text + StringLookup.Get(-1183653116));
+                        m_Printer.PrintNormal(PrinterStation.Receipt, "");
+                        return true;
+                    }
                 }
+                catch (Exception e)
+                {
+                    HostUtilities.LogError(log, e);
+                }
+                finally
+                {
+                    closePrinter();
+                }
+                return false;
             }
-            catch (Exception e)
-            {
-                HostUtilities.LogError(log, e);
-            }
-            finally
-            {
-                closePrinter();
-            }
-            return false;
         }
         /// <summary>
         /// Runs an external health check on a fresh connection and always closes afterwards.
@@ -784,23 +802,26 @@ namespace QuaveVia
         /// </summary>
         public static bool TestPrint()
         {
-            try
+            lock (printerLock)
             {
-                if (connectToPrinter())
+                try
                 {
-                    m_Printer.CheckHealth(HealthCheckLevel.External);
-                    return true;
+                    if (connectToPrinter())
+                    {
+                        m_Printer.CheckHealth(HealthCheckLevel.External);
+                        return true;
+                    }
                 }
+                catch (Exception e)
+                {
+                    HostUtilities.LogError(log, e);
+                }
+                finally
+                {
+                    closePrinter();
+                }
+                return false;
             }
-            catch (Exception e)
-            {
-                HostUtilities.LogError(log, e);
-            }
-            finally
-            {
-                closePrinter();
-            }
-            return false;
         }
     }
 }
