@@ -451,7 +451,7 @@ namespace QuaveVia
                 // Cleared before the request so a failed or rejected request still counts as
                 // having used the changed details.
                 Service1.detailsChanged = false;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 if (!String.IsNullOrEmpty(AppConfig.GetServiceConfig().serviceKey))
                 {
