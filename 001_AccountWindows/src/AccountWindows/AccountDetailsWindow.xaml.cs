@@ -40,7 +40,7 @@ namespace AccountWindows
             try
             {
                 this.txtUserName = (TextBlock)this.FindName("txtUserName");
-                this.txtMIDEVIOEnabled = (TextBlock)this.FindName("txtMIDEVIOEnabled");
+                this.txtPassword = (TextBlock)this.FindName("txtPassword");
                 this.txtDomainName = (TextBlock)this.FindName("txtDomainName");
                 this.updateAccIdGrid = (Grid)this.FindName("updateAccIdGrid");
                 this.updatePasswordGrid = (Grid)this.FindName("updatePasswordGrid");
@@ -51,7 +51,7 @@ namespace AccountWindows
                 this.editDomainTxtBox = (TextBox)this.FindName("editDomainTxtBox");
                 this.progressGrid = (Grid)this.FindName("showStatusGrid");
                 RefreshDisplay();
-                setBackgroundImage();
+                restartServiceIfBusy();
             }
             catch (Exception exe)
             {
@@ -111,8 +111,7 @@ namespace AccountWindows
         {
             try
             {
-                PrinterSettingsWindow printerInfo = new PrinterSettingsWindow();
-                printerInfo.Show();
+                new PrinterSettingsWindow().Show();
                 this.Close();
             }
             catch (Exception exe)
@@ -121,7 +120,7 @@ namespace AccountWindows
             }
         }
 
-        private void plbAddAccountDetails_Click(object sender, RoutedEventArgs e)
+        private void plbCancelAccountDetails_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -153,12 +152,11 @@ namespace AccountWindows
                         CurrentAccount.gatewayPassword = string.Empty;
                         CurrentAccount.domain = string.Empty;
                         txtDomainName.Text = "Enter Domain Info";
-                        txtMIDEVIOEnabled.Text = "Enter Password";
+                        txtPassword.Text = "Enter Password";
                         PipeCommandService.SendError();
                         // The restart runs on a background thread after a 2 second delay, so the
                         // click handler returns at once.
-                        Thread deleteThread = new Thread(delegate() { Thread.Sleep(2000); PrinterSettingsWindow.RestartPrinterService(); });
-                        deleteThread.Start();
+                        new Thread(delegate() { Thread.Sleep(2000); PrinterSettingsWindow.RestartPrinterService(); }).Start();
                     }
                     txtUserName.Text = editACIDTxtBox.Text;
                     CurrentAccount.accountId = editACIDTxtBox.Text;
@@ -179,7 +177,7 @@ namespace AccountWindows
             }
         }
 
-        private void plbAccountPassword_Click(object sender, RoutedEventArgs e)
+        private void plbCancelPassword_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -200,7 +198,7 @@ namespace AccountWindows
                 {
                     // The display shows one asterisk per character, so an 8-character password
                     // appears as "********".
-                    txtMIDEVIOEnabled.Text = new string('*', editPasswordPassBox.Password.Length);
+                    txtPassword.Text = new string('*', editPasswordPassBox.Password.Length);
                     CurrentAccount.gatewayPassword = editPasswordPassBox.Password;
                     updatePasswordGrid.Visibility = Visibility.Hidden;
                     allGrid.Opacity = 1;
@@ -216,7 +214,7 @@ namespace AccountWindows
             }
         }
 
-        private void plbEditDomainDetails_Click(object sender, RoutedEventArgs e)
+        private void plbCancelDomain_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -285,8 +283,7 @@ namespace AccountWindows
         {
             try
             {
-                MainWindow helpInformation = new MainWindow();
-                helpInformation.Show();
+                new MainWindow().Show();
                 this.Close();
             }
             catch (Exception exe)
@@ -323,7 +320,7 @@ namespace AccountWindows
         /// <summary>
         /// If the window opens while busy, the printer service is restarted after 3 seconds.
         /// </summary>
-        private void setBackgroundImage()
+        private void restartServiceIfBusy()
         {
             try
             {
@@ -331,8 +328,7 @@ namespace AccountWindows
                 {
                     // isBusyEnabled is checked again after the delay, so no restart happens if the
                     // busy state cleared in the meantime.
-                    Thread huntForAgentThread = new Thread(delegate() { Thread.Sleep(3000); if (isBusyEnabled) { PrinterSettingsWindow.RestartPrinterService(); } });
-                    huntForAgentThread.Start();
+                    new Thread(delegate() { Thread.Sleep(3000); if (isBusyEnabled) { PrinterSettingsWindow.RestartPrinterService(); } }).Start();
                 }
             }
             catch (Exception exe)
@@ -348,7 +344,7 @@ namespace AccountWindows
         private void setData()
         {
             txtUserName.Text = CurrentAccount.accountId;
-            txtMIDEVIOEnabled.Text = new string('*', CurrentAccount.gatewayPassword.Length);
+            txtPassword.Text = new string('*', CurrentAccount.gatewayPassword.Length);
             txtDomainName.Text = CurrentAccount.domain;
         }
 

@@ -77,8 +77,7 @@ namespace AccountWindows
         {
             try
             {
-                AccountDetailsWindow menuWindow = new AccountDetailsWindow();
-                menuWindow.Show();
+                new AccountDetailsWindow().Show();
                 this.Close();
             }
             catch (Exception exception)
@@ -146,8 +145,7 @@ namespace AccountWindows
         {
             try
             {
-                int delay = 5000;
-                Thread.Sleep(delay);
+                Thread.Sleep(5000);
                 ServiceController serviceController = new ServiceController(ResourceStrings.br(2083735922));
                 // StartPending is excluded so that a service already starting is not asked to
                 // start again, which would throw.

@@ -161,7 +161,7 @@ namespace AccountWindows
             {
                 // When the hint reads as edit, the panel is pre-filled from the current printer;
                 // otherwise the panel opens with whatever the fields already hold.
-                if (this.InterfaceHintText.Text == ResourceStrings.br(2083734088))
+                if (this.EditText.Text == ResourceStrings.br(2083734088))
                 {
                     this.ShowEditPanel(sender, e);
                 }
@@ -363,8 +363,7 @@ namespace AccountWindows
                     // only a real change from a saved interface triggers one.
                     if (!string.IsNullOrEmpty(printerInterfaceOld) && !printerInterfaceNew.Equals(printerInterfaceOld))
                     {
-                        ILog log = PrinterSettingsWindow.logger;
-                        EncryptionHelper.LogInfo(log, ResourceStrings.br(2083735830));
+                        EncryptionHelper.LogInfo(PrinterSettingsWindow.logger, ResourceStrings.br(2083735830));
                         // The five-second wait gives the service time to take in the printer info
                         // just sent before it is stopped.
                         Thread.Sleep(5000);
