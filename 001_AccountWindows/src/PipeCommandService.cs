@@ -125,8 +125,7 @@ static class PipeCommandService
         dynamic obj = null;
         try
         {
-            string decrypted_data = EncryptionHelper.Decrypt(data);
-            data = decrypted_data;
+            data = EncryptionHelper.Decrypt(data);
             if (!string.IsNullOrEmpty(data))
             {
                 EncryptionHelper.LogInfo(log, "Output received from serialport worker application");
@@ -134,8 +133,7 @@ static class PipeCommandService
                 string function_name = obj.function;
                 if (function_name.Equals("enumerateSerial"))
                 {
-                    string printer_status = Convert.ToBoolean(obj.result) ? "SUCCESS" : "FAILED";
-                    PrinterModel.status = printer_status;
+                    PrinterModel.status = Convert.ToBoolean(obj.result) ? "SUCCESS" : "FAILED";
                     if (PrinterSettingsWindow.GetInstance() != null)
                     {
                         PrinterSettingsWindow.GetInstance().ShowStatus(Convert.ToBoolean(obj.result));
@@ -180,8 +178,7 @@ static class PipeCommandService
                 if (function_name.Equals("reset"))
                 {
                     EncryptionHelper.LogInfo(log, "Rebooting worker is started");
-                    Thread thread = new Thread(new ThreadStart(PipeCommandService.RestartAfterDelay));
-                    thread.Start();
+                    new Thread(PipeCommandService.RestartAfterDelay).Start();
                 }
             }
         }
@@ -214,7 +211,7 @@ static class PipeCommandService
         }
     }
 
-    public static void SendNotification()
+    public static void SendDetectGateway()
     {
         try
         {
@@ -231,7 +228,7 @@ static class PipeCommandService
         }
     }
 
-    public static void SendAlert()
+    public static void SendGetReset()
     {
         try
         {
@@ -305,7 +302,7 @@ static class PipeCommandService
         }
     }
 
-    public static void SendWarning()
+    public static void SendRebootGateway()
     {
         try
         {
@@ -346,13 +343,11 @@ static class PipeCommandService
             AccountDetailsWindow.CurrentAccount = new AccountDetailsModel(string.Empty, string.Empty, string.Empty);
             Application.Current.Dispatcher.Invoke(() =>
             {
-                var windows = Application.Current.Windows;
-                foreach (Window window in windows)
+                foreach (Window window in Application.Current.Windows)
                 {
                     window.Close();
                 }
-                MainWindow mainWindow = new MainWindow();
-                mainWindow.Show();
+                new MainWindow().Show();
             });
         }
         catch (Exception e)

@@ -47,15 +47,15 @@ namespace AccountWindows
             {
                 XmlConfigurator.Configure();
                 this.logger = LogManager.GetLogger(typeof(MainWindow));
-                // The pipe server must be running before the alert, ping and notification below
-                // are sent.
+                // The pipe server must be running before the get-reset, ping and detect-gateway
+                // messages below are sent.
                 PipeCommandService.StartPipeServer();
                 this.headerText = (TextBlock)this.FindName(ResourceStrings.br(2083735984));
                 this.statusText = (TextBlock)this.FindName(ResourceStrings.br(2083735630));
                 this.headerText.Text = this.headerMessage;
-                PipeCommandService.SendAlert();
+                PipeCommandService.SendGetReset();
                 PipeCommandService.SendPingCommand();
-                PipeCommandService.SendNotification();
+                PipeCommandService.SendDetectGateway();
                 // Dispatcher.Invoke runs synchronously here because the constructor is already on
                 // the UI thread.
                 this.UpdateStatusOnUi();
@@ -94,7 +94,7 @@ namespace AccountWindows
                 // button five seconds later.
                 if (this.canRestart)
                 {
-                    PipeCommandService.SendWarning();
+                    PipeCommandService.SendRebootGateway();
                     this.canRestart = false;
                     // Reset so that only a cancellation arriving during this click's five-second
                     // wait suppresses the restart.

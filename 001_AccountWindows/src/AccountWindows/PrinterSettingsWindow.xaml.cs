@@ -141,7 +141,7 @@ namespace AccountWindows
                     ResourceStrings.br(2083734180),
                     ResourceStrings.br(2083734102)
                 };
-                PipeCommandService.SendNotification();
+                PipeCommandService.SendDetectGateway();
                 this.RefreshPrinterDisplay();
             }
             catch (Exception exception)
@@ -210,10 +210,10 @@ namespace AccountWindows
                     this.editPanel.Visibility = Visibility.Collapsed;
                     this.mainPanel.Opacity = 1.0;
                     this.editButtonText.Text = ResourceStrings.br(2083734088);
-                    // The printer info is sent before the notification and before any restart, so
-                    // the service has the new settings when it comes back up.
+                    // The printer info is sent before the detect-gateway message and before any
+                    // restart, so the service has the new settings when it comes back up.
                     PipeCommandService.SendPrinterInfo(PrinterSettingsWindow.CurrentPrinter);
-                    PipeCommandService.SendNotification();
+                    PipeCommandService.SendDetectGateway();
                     // This runs on its own thread, so the save handler returns without waiting for
                     // the five-second delay or the restart.
                     this.RestartServiceIfInterfaceChanged(printerInterface, PrinterSettingsWindow.CurrentPrinter.printerInterface);
