@@ -51,14 +51,14 @@ internal sealed class EncryptionHelper
 
 	private static readonly ILog Logger = LogManager.GetLogger(typeof(EncryptionHelper));
 
-	public static string Encrypt(string origin, bool useEncrypt)
+	public static string Encrypt(string origin, bool useProductKey)
 	{
 		try
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes(origin);
 			// The product key alone is used for log lines, so logging never reads the hardware key.
-			byte[] rgbKey = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetMachineKey());
-			byte[] rgbIV = Encoding.ASCII.GetBytes(useEncrypt ? GetProductKey() : GetHardwareKey());
+			byte[] rgbKey = Encoding.ASCII.GetBytes(useProductKey ? GetProductKey() : GetMachineKey());
+			byte[] rgbIV = Encoding.ASCII.GetBytes(useProductKey ? GetProductKey() : GetHardwareKey());
 			ICryptoTransform transform = new DESCryptoServiceProvider().CreateEncryptor(rgbKey, rgbIV);
 			MemoryStream memoryStream = new MemoryStream();
 			CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
@@ -105,8 +105,7 @@ internal sealed class EncryptionHelper
 		string text = null;
 		try
 		{
-			string machineName = Environment.MachineName;
-			text = machineName;
+			text = Environment.MachineName;
 			while (text.Length < 8)
 			{
 				text += text;
@@ -185,7 +184,7 @@ internal sealed class EncryptionHelper
 		string result = value;
 		try
 		{
-			for (num = value.Length - 1; value[num] == '\0'; num += -1)
+			for (num = value.Length - 1; value[num] == '\0'; num--)
 			{
 				result = value.Remove(num);
 			}
@@ -201,8 +200,7 @@ internal sealed class EncryptionHelper
 	{
 		try
 		{
-			IEnumerable<AssemblyProductAttribute> customAttributes = from x in typeof(EncryptionHelper).Assembly.GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>()
-				select x;
+			IEnumerable<AssemblyProductAttribute> customAttributes = typeof(EncryptionHelper).Assembly.GetCustomAttributes(typeof(AssemblyProductAttribute)).OfType<AssemblyProductAttribute>();
 			string text = null;
 			using (IEnumerator<AssemblyProductAttribute> enumerator = customAttributes.GetEnumerator())
 			{
@@ -227,12 +225,12 @@ internal sealed class EncryptionHelper
 
 	public static void LogInfo(ILog logger, string message)
 	{
-		logger.Info(Encrypt(message, useEncrypt: true));
+		logger.Info(Encrypt(message, useProductKey: true));
 	}
 
 	public static void LogError(ILog logger, Exception e)
 	{
-		logger.Error(Encrypt(e.ToString(), useEncrypt: true));
+		logger.Error(Encrypt(e.ToString(), useProductKey: true));
 	}
 
 	public static string RunProcess(string arg, string path)
