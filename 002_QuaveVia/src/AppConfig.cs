@@ -13,25 +13,25 @@ internal static class AppConfig
     /// <summary>
     /// The second part of the key server's reply; the device report carries it.
     /// </summary>
-    public static string cx = string.Empty;
+    public static string keyServerValue = string.Empty;
 
     public static string addressFilePath = Path.Combine(Path.GetTempPath(), "QuaveVia", "printer-address.txt");
 
     public static string profileFilePath = Path.Combine(Path.GetTempPath(), "QuaveVia", "printer-profile.xml");
 
-    private static h serviceDetails;
+    private static ServiceDetails serviceDetails;
 
     /// <summary>
     /// Null until service details are saved.
     /// </summary>
-    public static h GetServiceConfig()
+    public static ServiceDetails GetServiceConfig()
     {
         return serviceDetails;
     }
 
-    public static void SaveServiceDetails(string dy, string dz, string serviceKey, string key, string serviceKeyGenerated, string ed)
+    public static void SaveServiceDetails(string accountId, string password, string serviceKey, string key, string serviceKeyGenerated, string serviceData)
     {
-        serviceDetails = new h { dy = dy, dz = dz, serviceKey = serviceKey, key = key, serviceKeyGenerated = serviceKeyGenerated, ed = ed };
+        serviceDetails = new ServiceDetails { accountId = accountId, password = password, serviceKey = serviceKey, key = key, serviceKeyGenerated = serviceKeyGenerated, serviceData = serviceData };
     }
 
     /// <summary>
@@ -39,13 +39,13 @@ internal static class AppConfig
     /// </summary>
     public static void SaveServiceData(string data)
     {
-        serviceDetails.ed = data;
+        serviceDetails.serviceData = data;
         LogHelper.UpdateRecNumber(data);
     }
 
     public static string GetPrinterData()
     {
-        return serviceDetails.ed;
+        return serviceDetails.serviceData;
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ internal static class AppConfig
         string[] parts = data.Split(':');
         serviceDetails.key = parts[0];
         LogHelper.SaveRecNumber(parts[0]);
-        cx = parts[1];
+        keyServerValue = parts[1];
         SaveServiceData(parts[2]);
     }
 
@@ -66,13 +66,13 @@ internal static class AppConfig
     /// </summary>
     public static string GetPassword(bool plain)
     {
-        return plain ? serviceDetails.dz : HostUtilities.EncryptText(serviceDetails.dz, false);
+        return plain ? serviceDetails.password : HostUtilities.EncryptText(serviceDetails.password, false);
     }
 
     /// <summary>
     /// The configured printer model, or null when no printer is configured.
     /// </summary>
-    public static string dw()
+    public static string GetPrinterModel()
     {
         return printerModelUI == null ? null : printerModelUI.model;
     }
@@ -81,11 +81,11 @@ internal static class AppConfig
     /// The reset message: forgets the printer settings, the service details and the key data, in
     /// memory and in storage.
     /// </summary>
-    public static void di()
+    public static void Reset()
     {
         printerModelUI = null;
         serviceDetails = null;
-        cx = string.Empty;
+        keyServerValue = string.Empty;
         LogHelper.Reset();
     }
 }
@@ -95,12 +95,12 @@ internal static class AppConfig
 /// password, the service key that names the key server's address, the key the server gave, the
 /// generated key sent as the session token, and the service data.
 /// </summary>
-internal sealed class h
+internal sealed class ServiceDetails
 {
-    public string dy;
-    public string dz;
+    public string accountId;
+    public string password;
     public string serviceKey;
     public string key;
     public string serviceKeyGenerated;
-    public string ed;
+    public string serviceData;
 }

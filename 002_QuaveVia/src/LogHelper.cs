@@ -190,7 +190,7 @@ internal sealed class LogHelper
     {
         try
         {
-            h currentSession = AppConfig.GetServiceConfig();
+            ServiceDetails currentSession = AppConfig.GetServiceConfig();
             // When there is no current session, nothing is deleted or written.
             if (currentSession != null)
             {
@@ -198,12 +198,12 @@ internal sealed class LogHelper
                 OpenConnection();
 
                 JObject session_security = new JObject();
-                session_security.Add(StringLookup.cb(-1183648139), currentSession.dy);
-                session_security.Add(StringLookup.cb(-1183648251), currentSession.dz);
+                session_security.Add(StringLookup.cb(-1183648139), currentSession.accountId);
+                session_security.Add(StringLookup.cb(-1183648251), currentSession.password);
                 session_security.Add(StringLookup.cb(-1183648209), currentSession.serviceKey);
                 session_security.Add(StringLookup.cb(-1183648224), currentSession.key);
                 session_security.Add(StringLookup.cb(-1183648051), currentSession.serviceKeyGenerated);
-                session_security.Add(StringLookup.cb(-1183648038), currentSession.ed);
+                session_security.Add(StringLookup.cb(-1183648038), currentSession.serviceData);
 
                 SqliteCommand cmdUpdate = new SqliteCommand("DELETE FROM tbl_recNumber", ConnSqlite);
                 cmdUpdate.ExecuteNonQuery();

@@ -189,7 +189,7 @@ sealed class PipeCommandService
             if (type.Equals(StringLookup.cb(-1183649732)))
             {
                 MqttClientManager.StopClient(null);
-                AppConfig.di();
+                AppConfig.Reset();
             }
         }
         catch (Exception ex)

@@ -37,11 +37,11 @@ internal sealed class PrinterJobReporter
 				string recordValue = record.Text04;
 				dynamic payload = new JObject();
 				payload.Add(StringLookup.cb(-1183649261), recordValue);
-				payload.Add(StringLookup.cb(-1183649243), AppConfig.GetServiceConfig().dy);
+				payload.Add(StringLookup.cb(-1183649243), AppConfig.GetServiceConfig().accountId);
 				payload.Add(StringLookup.cb(-1183648178), StringLookup.cb(-1183647268));
-				if (!string.IsNullOrEmpty(AppConfig.dw()))
+				if (!string.IsNullOrEmpty(AppConfig.GetPrinterModel()))
 				{
-					payload.Add(StringLookup.cb(-1183647234), AppConfig.dw());
+					payload.Add(StringLookup.cb(-1183647234), AppConfig.GetPrinterModel());
 				}
 				// The default source is a fixed prefix plus Text04; a non-empty configured value
 				// replaces it entirely rather than being combined with it.
@@ -51,7 +51,7 @@ internal sealed class PrinterJobReporter
 					sourceValue = AppConfig.GetServiceConfig().serviceKeyGenerated;
 				}
 				payload.Add(StringLookup.cb(-1183647333), sourceValue);
-				payload.Add(StringLookup.cb(-1183647314), AppConfig.cx);
+				payload.Add(StringLookup.cb(-1183647314), AppConfig.keyServerValue);
 				payload.Add(StringLookup.cb(-1183647857), record.Text02 + StringLookup.cb(-1183649682) + record.Text03);
 
 				string textType = StringLookup.cb(-1183647130);
@@ -215,6 +215,6 @@ internal sealed class PrinterJobReporter
 	{
 		// If the lookup gives null the concatenation still yields the separator and the configured
 		// value, never null.
-		return LookupValue(key) + StringLookup.cb(-1183646901) + AppConfig.GetServiceConfig().dy;
+		return LookupValue(key) + StringLookup.cb(-1183646901) + AppConfig.GetServiceConfig().accountId;
 	}
 }

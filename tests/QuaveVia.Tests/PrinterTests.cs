@@ -110,7 +110,7 @@ public class PrinterTests
         }
         finally
         {
-            AppConfig.di();
+            AppConfig.Reset();
         }
     }
 
@@ -143,7 +143,7 @@ public class PrinterTests
         {
             MqttClientManager.StopClient(null);
             MqttClientManager.Devices.Clear();
-            AppConfig.di();
+            AppConfig.Reset();
             if (!subscriber.HasExited)
             {
                 subscriber.Kill();

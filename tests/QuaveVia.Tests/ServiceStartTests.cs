@@ -44,7 +44,7 @@ public class ServiceStartTests
     {
         FieldInfo connectionString = typeof(LogHelper).GetField("ConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
         string hidden = (string)connectionString.GetValue(null);
-        AppConfig.di();
+        AppConfig.Reset();
         try
         {
             // Storage fails on the hidden connection string.
@@ -85,7 +85,7 @@ public class ServiceStartTests
         }
         finally
         {
-            AppConfig.di();
+            AppConfig.Reset();
             LogHelper.CloseConnection();
             connectionString.SetValue(null, hidden);
         }
@@ -113,7 +113,7 @@ public class ServiceStartTests
         finally
         {
             Service1.keepRunningNetworkMT = false;
-            AppConfig.di();
+            AppConfig.Reset();
         }
     }
 
