@@ -16,8 +16,7 @@ internal sealed class PrinterJobReporter
 	{
 		try
 		{
-			RecordState jsonData = MqttClientManager.Devices[key];
-			return jsonData?.Text04;
+			return MqttClientManager.Devices[key]?.SerialNumber;
 		}
 		catch (Exception ex)
 		{
@@ -34,18 +33,17 @@ internal sealed class PrinterJobReporter
 			request.Add(StringLookup.cb(-1183649163), StringLookup.cb(-1183647284));
 			if (record != null)
 			{
-				string recordValue = record.Text04;
 				dynamic payload = new JObject();
-				payload.Add(StringLookup.cb(-1183649261), recordValue);
+				payload.Add(StringLookup.cb(-1183649261), record.SerialNumber);
 				payload.Add(StringLookup.cb(-1183649243), AppConfig.GetServiceConfig().accountId);
 				payload.Add(StringLookup.cb(-1183648178), StringLookup.cb(-1183647268));
 				if (!string.IsNullOrEmpty(AppConfig.GetPrinterModel()))
 				{
 					payload.Add(StringLookup.cb(-1183647234), AppConfig.GetPrinterModel());
 				}
-				// The default source is a fixed prefix plus Text04; a non-empty configured value
+				// The default source is a fixed prefix plus the serial; a non-empty configured value
 				// replaces it entirely rather than being combined with it.
-				string sourceValue = StringLookup.cb(-1183647346) + record.Text04;
+				string sourceValue = StringLookup.cb(-1183647346) + record.SerialNumber;
 				if (!string.IsNullOrEmpty(AppConfig.GetServiceConfig().serviceKeyGenerated))
 				{
 					sourceValue = AppConfig.GetServiceConfig().serviceKeyGenerated;

@@ -96,7 +96,7 @@ public class PrinterTests
         RecordState record = HostUtilities.ParseSettings("{}");
         Assert.Equal(-1, record.Counter01);
         Assert.Equal(-1, record.Counter23);
-        Assert.Equal(StringLookup.cb(-1183649815), record.Text04);
+        Assert.Equal(StringLookup.cb(-1183649815), record.SerialNumber);
 
         AppConfig.SaveServiceDetails("account", "password", "service", "", "", "");
         AppConfig.printerModelUI = new PrinterModelUI("TM-T88", "usb", "");
@@ -120,7 +120,7 @@ public class PrinterTests
         AppConfig.SaveServiceDetails("account-7", "password", "service", "", "", "");
         AppConfig.printerModelUI = new PrinterModelUI("TM-T88", "usb", "");
         RecordState record = HostUtilities.ParseSettings("{}");
-        record.Text04 = "sn-0042";
+        record.SerialNumber = "sn-0042";
         MqttClientManager.Devices["sn-0042"] = record;
         MqttClientManager.IsReconnecting = false;
         string broker = "-h " + ConfigurationManager.AppSettings["MqttBrokerHost"] + " -p " + ConfigurationManager.AppSettings["MqttBrokerPort"];

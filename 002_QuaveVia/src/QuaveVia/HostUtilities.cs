@@ -91,7 +91,7 @@ internal sealed class HostUtilities {
             state.Text03 = ReadText(data, StringLookup.cb(-1183649914));
             // Only this text field is lowercased. When it is missing it gets the same default
             // ReadText uses.
-            state.Text04 = data.ContainsKey(StringLookup.cb(-1183649898)) ? ((string)data.GetValue(StringLookup.cb(-1183649898))).ToLower() : StringLookup.cb(-1183649815);
+            state.SerialNumber = data.ContainsKey(StringLookup.cb(-1183649898)) ? ((string)data.GetValue(StringLookup.cb(-1183649898))).ToLower() : StringLookup.cb(-1183649815);
             state.Text05 = ReadText(data, StringLookup.cb(-1183649883));
             state.Text06 = ReadText(data, StringLookup.cb(-1183651761));
             state.Text07 = ReadText(data, StringLookup.cb(-1183651754));
@@ -102,7 +102,7 @@ internal sealed class HostUtilities {
             LogError(log, e);
         }
         // Any failure returns null rather than a partly filled state. A present but null field for
-        // Text04 makes ToLower throw, which also ends here.
+        // SerialNumber makes ToLower throw, which also ends here.
         return null;
     }
 

@@ -67,7 +67,7 @@ namespace QuaveVia
 
         public string Text03;
 
-        public string Text04;
+        public string SerialNumber;
 
         public string Text05;
 

@@ -259,22 +259,22 @@ namespace QuaveVia
                         // The serial reported by the printer, lowercased, keys the device table
                         // and the client; an existing entry is removed first so Add cannot throw
                         // on a duplicate key after a reconnect.
-                        if (MqttClientManager.Devices.ContainsKey(printerModel.Text04.ToLower()))
+                        if (MqttClientManager.Devices.ContainsKey(printerModel.SerialNumber.ToLower()))
                         {
-                            MqttClientManager.Devices.Remove(printerModel.Text04.ToLower());
+                            MqttClientManager.Devices.Remove(printerModel.SerialNumber.ToLower());
                         }
-                        MqttClientManager.Devices.Add(printerModel.Text04.ToLower(), printerModel);
-                        MqttClientManager.ConnectClient(printerModel.Text04.ToLower());
+                        MqttClientManager.Devices.Add(printerModel.SerialNumber.ToLower(), printerModel);
+                        MqttClientManager.ConnectClient(printerModel.SerialNumber.ToLower());
                         // Only one monitor should run: the one matching the configured interface
                         // is started and the other's loop flag is cleared.
                         if (AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
                         {
-                            startUsbMonitor(printerModel.Text04.ToLower());
+                            startUsbMonitor(printerModel.SerialNumber.ToLower());
                             keepRunningNetworkMT = false;
                         }
                         else
                         {
-                            startNetworkMonitor(printerModel.Text04.ToLower());
+                            startNetworkMonitor(printerModel.SerialNumber.ToLower());
                             keepRunningUSBMT = false;
                         }
                     }
