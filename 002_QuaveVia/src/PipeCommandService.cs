@@ -104,9 +104,8 @@ sealed class PipeCommandService
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ex.GetType();
             }
         }));
     }
@@ -129,7 +128,7 @@ sealed class PipeCommandService
             string type = (string)val["MessageType"];
             if (type.Equals("RequestStatus"))
             {
-                SendDetails();
+                SendStatus();
             }
 
             if (type.Equals("PrinterModel"))
@@ -175,7 +174,7 @@ sealed class PipeCommandService
 
             if (type.Equals(StringLookup.cb(-1183649680)))
             {
-                SendState();
+                SendServiceDetails();
             }
 
             if (type.Equals("UpdateService"))
@@ -198,7 +197,7 @@ sealed class PipeCommandService
         }
     }
 
-    public static void SendState()
+    public static void SendServiceDetails()
     {
         try
         {
@@ -214,7 +213,7 @@ sealed class PipeCommandService
         }
     }
 
-    public static void SendDetails()
+    public static void SendStatus()
     {
         try
         {

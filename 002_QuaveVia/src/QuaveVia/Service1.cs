@@ -219,7 +219,7 @@ namespace QuaveVia
                         Convert.ToString(readMember(serviceData, StringLookup.Get(-1183648051))),
                         Convert.ToString(readMember(serviceData, StringLookup.Get(-1183648038))));
                     AppConfig.SaveServiceData(Convert.ToString(readMember(serviceData, StringLookup.Get(-1183648038))));
-                    PipeCommandService.SendState();
+                    PipeCommandService.SendServiceDetails();
                 }
                 object printerSettings = LogHelper.ReadSession();
                 // Same rule for printer settings: an existing config wins.
