@@ -11,7 +11,7 @@ using System.Threading;
 internal sealed class LogHelper
 {
     /// <summary>
-    /// Sqlit connection
+    /// SQLite connection
     /// </summary>
     private static SqliteConnection ConnSqlite;
     static string ConnectionString = StringLookup.cb(-1183648520);
@@ -21,7 +21,7 @@ internal sealed class LogHelper
     private static Dictionary<string, string> serverrReferenceData = new Dictionary<string, string>();
 
     /// <summary>
-    /// Teste Connection Method
+    /// Test Connection Method
     /// </summary>
     /// <returns></returns>
     public static bool TestConnection()
@@ -63,13 +63,11 @@ internal sealed class LogHelper
             // The password comes from the hardware key, so the file opens only with the key
             // GetHardwareKey returns on this machine. ReadWriteCreate creates the file when it is
             // missing.
-            string connectionsTring = new SqliteConnectionStringBuilder(ConnectionString)
+            ConnUrl = new SqliteConnectionStringBuilder(ConnectionString)
             {
                 Mode = SqliteOpenMode.ReadWriteCreate,
                 Password = HostUtilities.GetHardwareKey()
             }.ToString();
-
-            ConnUrl = connectionsTring;
 
             // An open connection is reused. A new one is built only when none exists or the old
             // one is not open. Every public method calls this first, so it also reopens after
@@ -130,7 +128,7 @@ internal sealed class LogHelper
         }
     }
 
-    public static void ClearRecNumberTbl(String old_std_primNum)
+    public static void ClearRecNumberTbl(String recNumber)
     {
         try
         {
@@ -140,7 +138,7 @@ internal sealed class LogHelper
             SqliteCommand cmdUpdate = new SqliteCommand("delete FROM tbl_recNumber where recNumber = @recNumber", ConnSqlite);
             // A null number is matched as an empty string, so only rows stored with an empty
             // recNumber are removed.
-            cmdUpdate.Parameters.AddWithValue("@recNumber", old_std_primNum ?? string.Empty);
+            cmdUpdate.Parameters.AddWithValue("@recNumber", recNumber ?? string.Empty);
             cmdUpdate.ExecuteNonQuery();
         }
         catch (Exception ex)

@@ -417,7 +417,7 @@ internal sealed class HostUtilities {
 internal static class ServiceLauncher
 {
     /// <summary>
-    /// The main entry pint for the application 
+    /// The main entry point for the application 
     /// </summary>
     private static void Main()
     {

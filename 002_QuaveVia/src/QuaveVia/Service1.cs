@@ -159,10 +159,9 @@ namespace QuaveVia
                         closePrinter();
                     }
                     HostUtilities.LogInfo(log, "Connecting to Printer: ");
-                    DeviceInfo deviceInfo = null;
                     PosExplorer posExplorer = new PosExplorer();
                     posExplorer.Refresh();
-                    deviceInfo = posExplorer.GetDevice(DeviceType.PosPrinter, PrinterName);
+                    DeviceInfo deviceInfo = posExplorer.GetDevice(DeviceType.PosPrinter, PrinterName);
                     m_Printer = (PosPrinter)posExplorer.CreateInstance(deviceInfo);
                     m_Printer.Open();
                     // Waits up to 5000 ms for exclusive access; the device must be claimed before it
@@ -368,9 +367,9 @@ namespace QuaveVia
                 if (Service1.usbMonitorThread == null)
                 {
                     string PrinterName = string.Empty;
-                    XmlDocument doc1 = new XmlDocument();
-                    doc1.Load(StringLookup.Get(-1183652316));
-                    foreach (XmlNode node in doc1.DocumentElement.SelectNodes("profiles"))
+                    XmlDocument doc = new XmlDocument();
+                    doc.Load(StringLookup.Get(-1183652316));
+                    foreach (XmlNode node in doc.DocumentElement.SelectNodes("profiles"))
                     {
                         if (StringLookup.Get(-1183652212).Equals(node.Attributes[StringLookup.Get(-1183652193)].Value))
                         {
@@ -502,8 +501,7 @@ namespace QuaveVia
             {
                 while (true)
                 {
-                    int freq = 15000;
-                    Thread.Sleep(freq);
+                    Thread.Sleep(15000);
                 }
             }
             catch (Exception e)
@@ -522,11 +520,10 @@ namespace QuaveVia
             string returnString = string.Empty;
             try
             {
-                XmlDocument doc2 = new XmlDocument();
-                doc2.LoadXml(xmlData);
-                XmlNode node = doc2.SelectSingleNode("html/body/div/div/p");
-                string responseFromServer = node.InnerText;
-                returnString = responseFromServer;
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xmlData);
+                XmlNode node = doc.SelectSingleNode("html/body/div/div/p");
+                returnString = node.InnerText;
             }
             catch (Exception e)
             {
@@ -543,8 +540,7 @@ namespace QuaveVia
             try
             {
                 var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
-                var base64Return = System.Convert.ToBase64String(plainTextBytes);
-                base64 = base64Return;
+                base64 = System.Convert.ToBase64String(plainTextBytes);
             }
             catch (Exception e)
             {
@@ -558,20 +554,20 @@ namespace QuaveVia
         /// </summary>
         public static string GetSHA512Password()
         {
-            string hasData = string.Empty;
+            string hashData = string.Empty;
             try
             {
                 using (SHA512 hashAlg = SHA512.Create())
                 {
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(AppConfig.GetPassword(true));
-                    hasData = BitConverter.ToString(hashAlg.ComputeHash(data)).Replace("-", string.Empty);
+                    hashData = BitConverter.ToString(hashAlg.ComputeHash(data)).Replace("-", string.Empty);
                 }
             }
             catch (Exception e)
             {
                 HostUtilities.LogError(log, e);
             }
-            return hasData;
+            return hashData;
         }
         /// <summary>
         /// Returns true on any exception, so init proceeds even if the address file cannot be read
