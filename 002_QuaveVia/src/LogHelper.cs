@@ -18,7 +18,7 @@ internal sealed class LogHelper
     static string ConnUrl = ConnectionString;
     private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(LogHelper));
 
-    private static Dictionary<string, string> serverrReferenceData = new Dictionary<string, string>();
+    private static Dictionary<string, string> serverReferenceData = new Dictionary<string, string>();
 
     /// <summary>
     /// Test Connection Method
