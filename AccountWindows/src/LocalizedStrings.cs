@@ -15,8 +15,7 @@ internal sealed class LocalizedStrings
 	{
 		if (resourceManager == null)
 		{
-			ResourceManager manager = new ResourceManager(ResourceStrings.br(2083734512), typeof(LocalizedStrings).Assembly);
-			resourceManager = manager;
+			resourceManager = new ResourceManager(ResourceStrings.br(2083734512), typeof(LocalizedStrings).Assembly);
 		}
 		return resourceManager;
 	}
