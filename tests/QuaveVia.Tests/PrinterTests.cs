@@ -93,7 +93,7 @@ public class PrinterTests
     [Fact]
     public void MissingStatisticsBecomeMinusOneAndAreLeftOutOfTheReport()
     {
-        RecordState record = HostUtilities.ParseSettings("{}");
+        RecordState record = HostUtilities.ParseStatistics("{}");
         Assert.Equal(-1, record.Counter01);
         Assert.Equal(-1, record.Counter23);
         Assert.Equal(StringLookup.cb(-1183649815), record.SerialNumber);
@@ -119,7 +119,7 @@ public class PrinterTests
     {
         AppConfig.SaveServiceDetails("account-7", "password", "service", "", "", "");
         AppConfig.printerModelUI = new PrinterModelUI("TM-T88", "usb", "");
-        RecordState record = HostUtilities.ParseSettings("{}");
+        RecordState record = HostUtilities.ParseStatistics("{}");
         record.SerialNumber = "sn-0042";
         MqttClientManager.Devices["sn-0042"] = record;
         MqttClientManager.IsReconnecting = false;

@@ -59,7 +59,7 @@ internal sealed class HostUtilities {
         return string.Empty;
     }
 
-    public static RecordState ParseSettings(string json) {
+    public static RecordState ParseStatistics(string json) {
         try {
             RecordState state = new RecordState();
             JObject data = JObject.Parse(json);

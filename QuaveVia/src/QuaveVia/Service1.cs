@@ -254,26 +254,26 @@ namespace QuaveVia
                     {
                         var status = m_Printer.RetrieveStatistics(StatisticCategories.All);
                         HostUtilities.LogInfo(log, "Printer Status: " + status.ToString());
-                        RecordState printerModel = HostUtilities.ParseSettings(HostUtilities.XmlToJson(status));
+                        RecordState printerRecord = HostUtilities.ParseStatistics(HostUtilities.XmlToJson(status));
                         // The serial reported by the printer, lowercased, keys the device table
                         // and the client; an existing entry is removed first so Add cannot throw
                         // on a duplicate key after a reconnect.
-                        if (MqttClientManager.Devices.ContainsKey(printerModel.SerialNumber.ToLower()))
+                        if (MqttClientManager.Devices.ContainsKey(printerRecord.SerialNumber.ToLower()))
                         {
-                            MqttClientManager.Devices.Remove(printerModel.SerialNumber.ToLower());
+                            MqttClientManager.Devices.Remove(printerRecord.SerialNumber.ToLower());
                         }
-                        MqttClientManager.Devices.Add(printerModel.SerialNumber.ToLower(), printerModel);
-                        MqttClientManager.ConnectClient(printerModel.SerialNumber.ToLower());
+                        MqttClientManager.Devices.Add(printerRecord.SerialNumber.ToLower(), printerRecord);
+                        MqttClientManager.ConnectClient(printerRecord.SerialNumber.ToLower());
                         // Only one monitor should run: the one matching the configured interface
                         // is started and the other's loop flag is cleared.
                         if (AppConfig.printerModelUI.printerInterface.ToLower().Equals(StringLookup.Get(-1183652844)))
                         {
-                            startUsbMonitor(printerModel.SerialNumber.ToLower());
+                            startUsbMonitor(printerRecord.SerialNumber.ToLower());
                             keepRunningNetworkMT = false;
                         }
                         else
                         {
-                            startNetworkMonitor(printerModel.SerialNumber.ToLower());
+                            startNetworkMonitor(printerRecord.SerialNumber.ToLower());
                             keepRunningUSBMT = false;
                         }
                     }
